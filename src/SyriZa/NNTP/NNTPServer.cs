@@ -1306,7 +1306,7 @@ namespace SyriZa.NNTP
 				SqlDataReader reader = cmd.ExecuteReader();
 				reader.Read();
 				if (reader.HasRows) {		
-					lastKnownArticleNum=reader.GetInt64(0);
+					lastKnownArticleNum=reader.GetInt64(1);
 					serverpostingallowed = (reader.GetString(2) == "Y");
 				}
 				conn.Close();

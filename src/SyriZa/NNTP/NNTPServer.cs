@@ -105,11 +105,11 @@ namespace SyriZa.NNTP
 			cmd.Connection=conn;
 
 			cmd.CommandText = "DELETE FROM news WHERE ( articleid = @articleid ) and ( messageid = @messageid )";
-			cmd.Parameters.AddWithValue("@articleid", cmdParam[0]);
-			cmd.Parameters.AddWithValue("@messageid", cmdParam[1]);
+			cmd.Parameters.AddWithValue("@articleid", cmdParam[1]);
+			cmd.Parameters.AddWithValue("@messageid", cmdParam[0]);
 			cmd.ExecuteNonQuery();
 
-			string groupname = cmdParam[1].Substring(cmdParam[1].IndexOf("@")+1);
+			string groupname = cmdParam[0].Substring(cmdParam[0].IndexOf("@")+1);
 			groupname = groupname.Substring(0, groupname.Length-1);
 			cmd.CommandText="SELECT * FROM newsgroups WHERE groupname = @groupname";
 			cmd.Parameters.AddWithValue("@groupname", groupname);

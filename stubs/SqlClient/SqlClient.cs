@@ -1,7 +1,6 @@
 // Stand-in for Microsoft's System.Data.SqlClient, since SQL Server cannot run here.
 // Only the members that SyriZa calls; each hands its call on to MariaDB through MySqlConnector,
 // after turning the few T-SQL forms that SyriZa sends into MariaDB's.
-using System.Data;
 using System.Data.Common;
 using MySqlConnector;
 

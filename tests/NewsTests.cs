@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
+using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace SyriZa.Tests
@@ -14,7 +16,7 @@ namespace SyriZa.Tests
 			using (NewsClient client = new NewsClient()) {
 				Assert.Equal("200 Welcome to the SyriZa News Server (GPL version).", client.Greeting);
 			}
-			SqlConnection conn = new SqlConnection("Server=(local)\\SyriZa;Database=SyriZa;User ID=sa;Password=<password>");
+			SqlConnection conn = new SqlConnection(ServerFixture.Database("SyriZa"));
 			conn.Open();
 			SqlDataReader reader = new SqlCommand("SELECT * FROM Config WHERE ID = 1", conn).ExecuteReader();
 			Assert.True(reader.Read());
@@ -72,6 +74,32 @@ namespace SyriZa.Tests
 				Assert.Equal("441 Posting failed. No such newsgroup available.", client.Post("Newsgroups: test.none"));
 				Assert.Equal("441 Posting failed, server exception.", client.Post("Subject: no group"));
 				Assert.Equal("435 Article not wanted, do not send it.", client.Send("IHAVE <" + range[0] + "@test.post>"));
+				Assert.Equal("435 Article not wanted, do not send it.", client.Send("IHAVE <x@remote>"));
+			}
+		}
+
+		[Fact]
+		public void PostsAtOnceGetTheirOwnNumbers()
+		{
+			using (NewsClient first = new NewsClient())
+			using (NewsClient second = new NewsClient()) {
+				first.Send("XCREATEGROUP test.once");
+				// Hold the counter row, so that both posts wait for it.
+				SqlConnection conn = new SqlConnection(ServerFixture.Database("SyriZa"));
+				conn.Open();
+				SqlTransaction transaction = conn.BeginTransaction();
+				SqlCommand cmd = new SqlCommand("UPDATE Config SET messageIDCounter = messageIDCounter WHERE ID = 1", conn);
+				cmd.Transaction = transaction;
+				cmd.ExecuteNonQuery();
+				Task<string> one = Task.Run(() => first.Post("Newsgroups: test.once\r\nSubject: one"));
+				Task<string> two = Task.Run(() => second.Post("Newsgroups: test.once\r\nSubject: two"));
+				Thread.Sleep(1000);
+				transaction.Rollback();
+				conn.Close();
+				Assert.Equal("240 Article posted ok.", one.Result);
+				Assert.Equal("240 Article posted ok.", two.Result);
+				long[] range = first.Group("test.once");
+				Assert.Equal("211 2 " + range[0] + " " + range[1] + " test.once ", first.Send("GROUP test.once"));
 			}
 		}
 
@@ -121,11 +149,13 @@ namespace SyriZa.Tests
 				Assert.StartsWith("224 ", client.Send("XOVER " + range[0] + "-"));
 				Assert.Equal(3, client.ReadList().Count);
 				client.Send("XOVER " + range[1]);
-				Assert.StartsWith(range[1] + "\tover 2\ttester@example.org\t", client.ReadList()[0]);
+				Assert.Equal(range[1] + "\tover 2\ttester@example.org\t\t<" + range[1] + "@test.over>\t\t\t", client.ReadList()[0]);
 				Assert.StartsWith("221 ", client.Send("XHDR subject " + range[0] + "-" + (range[0] + 1)));
 				Assert.Equal(new[] { range[0] + " over 0", (range[0] + 1) + " over 1" }, client.ReadList());
 				client.Send("XHDR subject " + (range[0] + 1) + "-");
 				Assert.Equal(new[] { (range[0] + 1) + " over 1", range[1] + " over 2" }, client.ReadList());
+				// A command that fails on its input ends the connection.
+				Assert.Null(client.Send("XOVER abc"));
 			}
 		}
 

@@ -18,9 +18,16 @@ namespace SyriZa.Tests
 	{
 		private NNTPListener listener;
 
+		// A connection string to the given database, with the login from the settings the server reads.
+		public static string Database(string name)
+		{
+			return "Server=(local)\\SyriZa;Database=" + name + ";User ID=" + Environment.GetEnvironmentVariable("SYRIZA_DB_USER") +
+				";Password=" + Environment.GetEnvironmentVariable("SYRIZA_DB_PASSWORD");
+		}
+
 		public ServerFixture()
 		{
-			SqlConnection conn = new SqlConnection("Server=(local)\\SyriZa;Database=master;User ID=sa;Password=<password>");
+			SqlConnection conn = new SqlConnection(Database("master"));
 			conn.Open();
 			new SqlCommand("DROP DATABASE IF EXISTS [SyriZa]", conn).ExecuteNonQuery();
 			conn.Close();

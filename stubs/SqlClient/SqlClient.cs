@@ -83,9 +83,13 @@ namespace System.Data.SqlClient
 
 		public SqlParameterCollection Parameters { get; }
 
-		// T-SQL to MariaDB: no schema in three-part names, no brackets, and a GUID is kept as CHAR(36).
+		// T-SQL to MariaDB: no schema in three-part names, no brackets, a GUID is kept as CHAR(36),
+		// and a read that holds its rows for an update (UPDLOCK) ends in FOR UPDATE.
 		public string CommandText {
-			set { inner.CommandText = value.Replace(".dbo.", ".").Replace("[", "").Replace("]", "").Replace("UNIQUEIDENTIFIER", "CHAR(36)"); }
+			set {
+				string sql = value.Replace(".dbo.", ".").Replace("[", "").Replace("]", "").Replace("UNIQUEIDENTIFIER", "CHAR(36)");
+				inner.CommandText = sql.Contains(" WITH (UPDLOCK)") ? sql.Replace(" WITH (UPDLOCK)", "") + " FOR UPDATE" : sql;
+			}
 		}
 
 		public SqlConnection Connection {

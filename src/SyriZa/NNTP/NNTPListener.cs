@@ -35,7 +35,9 @@ namespace SyriZa.NNTP
                     Directory.GetCurrentDirectory()+".");
 
                 // Create the Connection
-                string conString = "Server=(local)\\SyriZa;Database=master;User ID=sa;Password=<password>";
+                // The login comes from the settings SYRIZA_DB_USER and SYRIZA_DB_PASSWORD.
+                string conString = "Server=(local)\\SyriZa;Database=master;User ID=" + Environment.GetEnvironmentVariable("SYRIZA_DB_USER") +
+                    ";Password=" + Environment.GetEnvironmentVariable("SYRIZA_DB_PASSWORD");
                 SqlConnection icSQLCon = new SqlConnection(conString);
                 icSQLCon.Open();
 

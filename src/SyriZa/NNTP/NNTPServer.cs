@@ -18,7 +18,9 @@ namespace SyriZa.NNTP
 		private string cmd;
 		private bool running;
 
-		private string dbConnstring = "Server=(local)\\SyriZa;Database=SyriZa;User ID=sa;Password=<password>";
+		// The database login comes from the settings SYRIZA_DB_USER and SYRIZA_DB_PASSWORD.
+		private string dbConnstring = "Server=(local)\\SyriZa;Database=SyriZa;User ID=" + Environment.GetEnvironmentVariable("SYRIZA_DB_USER") +
+			";Password=" + Environment.GetEnvironmentVariable("SYRIZA_DB_PASSWORD");
 
 		private string currentGroup = "";
 		private long currentArticleNum = 0;
@@ -798,7 +800,7 @@ namespace SyriZa.NNTP
 				headerstr = headerstr.TrimStart();
 				headerstr = headerstr.TrimEnd();
 				return headerstr;
-			} else return "\t";
+			} else return "";
 		}
 
 		private void cmdXOVER()
@@ -957,7 +959,7 @@ namespace SyriZa.NNTP
 				int c = newsgroup.IndexOf(",");
 				if (c!=-1) newsgroup = newsgroup.Substring(0,c);
 				newsgroup = newsgroup.ToLower();
-				cmd.CommandText="SELECT * FROM newsgroups WHERE groupname = @groupname";
+				cmd.CommandText="SELECT * FROM newsgroups WITH (UPDLOCK) WHERE groupname = @groupname";
 				cmd.Parameters.AddWithValue("@groupname", newsgroup);
 				SqlDataReader reader = cmd.ExecuteReader();
 				reader.Read();
@@ -986,7 +988,7 @@ namespace SyriZa.NNTP
 					return;
 				}
 
-				cmd.CommandText = "SELECT messageIDCounter FROM Config WHERE ID = 1";
+				cmd.CommandText = "SELECT messageIDCounter FROM Config WITH (UPDLOCK) WHERE ID = 1";
 				reader = cmd.ExecuteReader();
 				reader.Read();
 
@@ -1049,6 +1051,7 @@ namespace SyriZa.NNTP
 				cmd.Parameters[1].Value = Groupid;
 				cmd.Parameters[2].Value = lastarticle;
 				cmd.Parameters[3].Value = "<" + lastarticle + "@" + newsgroup + ">";
+				if (ihavetransfer) cmd.Parameters[3].Value = cmdParam[0];
 				cmd.Parameters[4].Value = articleToPost;
 
 				cmd.Parameters[5].Value = DateTime.Now.Year.ToString().Substring(2,2);
@@ -1343,6 +1346,7 @@ namespace SyriZa.NNTP
 				
 			} catch (Exception e) {
 				log.WriteLine("SyriZa News Server Worker Thread Exception: " + e.Message);
+				client.Close();
 			}
 		}
 	}

@@ -18,11 +18,10 @@ namespace SyriZa.Tests
 	{
 		private NNTPListener listener;
 
-		// A connection string to the given database, with the login from the settings the server reads.
-		public static string Database(string name)
+		// A connection string to the given database, with the server's login.
+		internal static string Database(string name)
 		{
-			return "Server=(local)\\SyriZa;Database=" + name + ";User ID=" + Environment.GetEnvironmentVariable("SYRIZA_DB_USER") +
-				";Password=" + Environment.GetEnvironmentVariable("SYRIZA_DB_PASSWORD");
+			return "Server=(local)\\SyriZa;Database=" + name + ";" + NNTPServer.dbLogin;
 		}
 
 		public ServerFixture()

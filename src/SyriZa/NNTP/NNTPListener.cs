@@ -35,9 +35,7 @@ namespace SyriZa.NNTP
                     Directory.GetCurrentDirectory()+".");
 
                 // Create the Connection
-                // The login comes from the settings SYRIZA_DB_USER and SYRIZA_DB_PASSWORD.
-                string conString = "Server=(local)\\SyriZa;Database=master;User ID=" + Environment.GetEnvironmentVariable("SYRIZA_DB_USER") +
-                    ";Password=" + Environment.GetEnvironmentVariable("SYRIZA_DB_PASSWORD");
+                string conString = "Server=(local)\\SyriZa;Database=master;" + NNTPServer.dbLogin;
                 SqlConnection icSQLCon = new SqlConnection(conString);
                 icSQLCon.Open();
 

@@ -19,8 +19,9 @@ namespace SyriZa.NNTP
 		private bool running;
 
 		// The database login comes from the settings SYRIZA_DB_USER and SYRIZA_DB_PASSWORD.
-		private string dbConnstring = "Server=(local)\\SyriZa;Database=SyriZa;User ID=" + Environment.GetEnvironmentVariable("SYRIZA_DB_USER") +
+		internal static string dbLogin = "User ID=" + Environment.GetEnvironmentVariable("SYRIZA_DB_USER") +
 			";Password=" + Environment.GetEnvironmentVariable("SYRIZA_DB_PASSWORD");
+		private string dbConnstring = "Server=(local)\\SyriZa;Database=SyriZa;" + dbLogin;
 
 		private string currentGroup = "";
 		private long currentArticleNum = 0;

@@ -844,7 +844,7 @@ namespace SyriZa.NNTP
 			conn.Open();
 
 			sendMessage("224 Overview information follows.");
-			for (long i = (long) firstArticleNum; i <= lastArticleNum; i++) {
+			for (long i = firstArticleNum; i <= lastArticleNum; i++) {
 				cmd = new SqlCommand("SELECT * FROM News WHERE ArticleID = "+i.ToString(), conn);
 				reader = cmd.ExecuteReader();
 				reader.Read();
@@ -904,7 +904,7 @@ namespace SyriZa.NNTP
 			conn.Open();
 
 			sendMessage("221 Header follows.");
-			for (long i = (long) firstArticleNum; i <= lastArticleNum; i++) {
+			for (long i = firstArticleNum; i <= lastArticleNum; i++) {
 				cmd = new SqlCommand("SELECT * FROM News WHERE ArticleID = "+i.ToString(), conn);
 				reader = cmd.ExecuteReader();
 				reader.Read();
